@@ -161,7 +161,7 @@ namespace MELNOFEN.EVIL {
             Android.Util.Log.Debug("MELNOFEN", "> " + _message);
         }
 
-        public static void DebugInfo(string _message, bool _toAnalytics)
+        public static void DebugInfo(string _message, bool _toAnalytics = false)
         {
             if (!debug) return;
             if (useAnalytics&&_toAnalytics)
@@ -774,15 +774,13 @@ namespace MELNOFEN.EVIL {
             
             string url = Tools.ServiceUrl + "/services/track/send/";
 
-            // The second argument makes the client dispose itself; the check at the end respects
-            // that flag.
-            var fc = new Flurl.Http.FlurlClient(url,true);
+            var fc = new Flurl.Http.FlurlClient(url);
 
             try
             {
-                var contentJson = new Flurl.Http.Content.CapturedStringContent(_json,System.Text.Encoding.UTF8, "application/json");
+                var contentJson = new Flurl.Http.Content.CapturedStringContent(_json, "application/json");
 
-                var response = await fc.HttpClient.PostAsync(fc.Url, contentJson);
+                var response = await fc.HttpClient.PostAsync(fc.BaseUrl, contentJson);
 
                 if (!response.IsSuccessStatusCode) sent = false;
 
@@ -827,8 +825,7 @@ namespace MELNOFEN.EVIL {
 
             }
 
-            if (fc.AutoDispose)
-                fc.Dispose();
+            fc.Dispose();
             
 
 
@@ -1161,6 +1158,8 @@ namespace MELNOFEN.EVIL {
                 bool exists = File.Exists(fullFilename);
                 
                 conn = new SQLiteConnection(fullFilename, false);
+                // The queries here quote values in double quotes, which this SQLite refuses unless asked.
+                SQLitePCL.raw.sqlite3_db_config(conn.Handle, SQLitePCL.raw.SQLITE_DBCONFIG_DQS_DML, 1, out int dqs);
 
             }
             catch (Exception ex)  {
