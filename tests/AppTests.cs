@@ -74,24 +74,28 @@ namespace MELNOFEN.Tests
 		}
 
 		[Fact]
-		public void RideIsRecordedPausedResumedAndClosed()
+		public void RideIsRecordedPausedResumedAndClosedOffline()
 		{
 			using (World _world = new World())
-			using (Device _device = _world.Start())
 			{
-				_device.SignIn();
-				_device.Send("net off", "tap record", "gps " + fix1, "wait 1.5", "gps " + fix2, "wait 1.5");
-				Assert.Contains("label: Riding", _device.Screen);
-				Assert.DoesNotContain("Ridden 0.00 km", _device.Screen);
-				_device.Send("tap pause");
-				Assert.Contains("image button: resume", _device.Screen);
-				_device.Send("wait 1.5", "tap resume", "gps " + fix3, "wait 1.5");
-				_device.Stop();
-				Assert.Contains("dialog Message: Ride kept for later", _device.Screen);
+				using (Device _device = _world.Start())
+					_device.SignIn();
+				// Signed in again from the cfg file while offline: no survey, the track stays.
+				using (Device _device = _world.Start("--net", "off"))
+				{
+					_device.Send("tap record", "gps " + fix1, "wait 1.5", "gps " + fix2, "wait 1.5");
+					Assert.Contains("label: Riding", _device.Screen);
+					Assert.DoesNotContain("Ridden 0.00 km", _device.Screen);
+					_device.Send("tap pause");
+					Assert.Contains("image button: resume", _device.Screen);
+					_device.Send("wait 1.5", "tap resume", "gps " + fix3, "wait 1.5", "tap stop");
+					Assert.Contains("label: Ready to ride", _device.Screen);
+					Assert.Contains("dialog Message: Ride kept for later", _device.Screen);
+				}
 
 				Tracks _track = _world.Query(_db => _db.Table<Tracks>().Single());
 				Assert.NotEqual("0", _track.end);
-				JObject _extra = JObject.Parse("{" + _track.extrainfo.Substring(0, _track.extrainfo.Length - 1));
+				JObject _extra = JObject.Parse("{" + _track.extrainfo);
 				Assert.InRange((double)_extra["extrainfo"]["totaldistance"], 0.2, 0.5);
 				Assert.Equal(22.0, (double)_extra["extrainfo"]["maxspeed"], 1);
 				Points[] _points = _world.Query(_db => _db.Table<Points>().ToArray());
@@ -124,23 +128,29 @@ namespace MELNOFEN.Tests
 		}
 
 		[Fact]
-		public void TrackKeptOfflineGoesUpWithTheNextStop()
+		public void RefusedTrackIsKeptAndGoesUpWithTheNextStop()
 		{
 			using (World _world = new World())
-			using (Device _device = _world.Start())
 			{
-				_device.SignIn();
-				_device.Send("net off");
-				_device.Ride(fix1, fix2);
+				using (Device _device = _world.Start())
+				{
+					_device.SignIn();
+					// The server forgets the token: the upload is refused.
+					File.Delete(Path.Combine(_world.ServerData, "tokens.txt"));
+					_device.Ride(fix1, fix2);
+					Assert.Contains("dialog Message: Ride kept for later", _device.Screen);
+					Assert.Empty(_world.ReceivedTracks());
+					_device.Send("quit");
+				}
 				int _kept = _world.Query(_db => _db.Table<Points>().Count());
-				Assert.Empty(_world.ReceivedTracks());
-
-				_device.Send("ok", "net on");
-				_device.Ride(fix2, fix3);
-				Assert.Contains("loading: Uploading your ride", _device.Output.ToString());
-				Assert.Contains("loading hidden", _device.Output.ToString());
-				Assert.Contains("dialog Message: Ride uploaded", _device.Screen);
-				int[] _received = _world.ReceivedTracks().Select(_t => ((JArray)JObject.Parse(_t)["trackData_points"]).Count).OrderBy(_n => _n).ToArray();
+				using (Device _device = _world.Start())
+				{
+					_device.Ride(fix2, fix3);
+					Assert.Contains("loading: Uploading your ride", _device.Output.ToString());
+					Assert.Contains("loading hidden", _device.Output.ToString());
+					Assert.Contains("dialog Message: Ride uploaded", _device.Screen);
+				}
+				int[] _received = _world.ReceivedTracks().Select(_t => ((JArray)JObject.Parse(_t)["trackData_points"]).Count).ToArray();
 				Assert.Equal(2, _received.Length);
 				Assert.Contains(_kept, _received);
 				Assert.Equal(0, _world.Query(_db => _db.Table<Tracks>().Count()));

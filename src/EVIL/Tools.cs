@@ -636,8 +636,7 @@ namespace MELNOFEN.EVIL {
             
 
 
-            // The loop stops one short of Count, so the last stored point is not included.
-            for (int i = 0; i < allPointsResult.Count-1; i++)
+            for (int i = 0; i < allPointsResult.Count; i++)
             {
 
                 Points pnt = allPointsResult[i];

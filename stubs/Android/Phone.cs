@@ -406,7 +406,7 @@ namespace DeviceStandIn
 			foreach (Element _part in Visible(_element))
 			{
 				if (_part is Image _image && _image.Source is FileImageSource _file)
-					yield return _file.File;
+					yield return Path.GetFileName(_file.File);
 				if (_part is Label _label)
 					yield return _label.Text;
 			}
@@ -423,7 +423,6 @@ namespace DeviceStandIn
 				Entry _entry => "entry " + _entry.AutomationId + ": " + (_entry.IsPassword ? new string('*', (_entry.Text ?? "").Length) : _entry.Text) + " (" + _entry.Placeholder + ")",
 				Button _button => "button: " + _button.Text,
 				_ when Tapper(_element) != null => "image button: " + string.Join(" | ", Texts(_element)),
-				Image _image => "image: " + (_image.Source as FileImageSource)?.File,
 				_ => null
 			};
 			if (_line != null)
