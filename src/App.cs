@@ -154,9 +154,15 @@ namespace MELNOFEN
 			myShowLoginPage();
 		}
 
-		void mySignedIn(UserData _user)
+		// The signed-in user and the active track, kept in the cfg file.
+		void mySaveUser(UserData _user)
 		{
 			FileSystemManager.Instance.WriteCfgFile(JsonConvert.SerializeObject(_user));
+		}
+
+		void mySignedIn(UserData _user)
+		{
+			mySaveUser(_user);
 			Tools.myService.userData = _user;
 			mySwitchToMainPage();
 			mySetNewPage(pagesEnum.PAGE1, true);
@@ -226,7 +232,7 @@ namespace MELNOFEN
 		{
 			appData.recordingStatus = _status;
 			FileSystemManager.Instance.SetStatussFile(_status);
-			FileSystemManager.Instance.WriteCfgFile(JsonConvert.SerializeObject(Tools.myService.userData));
+			mySaveUser(Tools.myService.userData);
 			myResetRecordingState();
 		}
 
@@ -286,7 +292,7 @@ namespace MELNOFEN
 			UserData _user = Tools.myService.userData;
 			Tools.myCloseOpenTrack(_user.trackID, stopTime, false);
 			_user.trackID = -1;
-			FileSystemManager.Instance.WriteCfgFile(JsonConvert.SerializeObject(_user));
+			mySaveUser(_user);
 			mySetNewPage(pagesEnum.PAGE1, true);
 			Tools.myTryToSendAllTracks(appData, _user);
 		}
