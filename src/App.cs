@@ -201,8 +201,10 @@ namespace MELNOFEN
 			MelnoFenService _service = Tools.myService;
 			if (continueStatus != null && _service.userData.trackID != -1)
 			{
-				// The killed ride goes on in the same track, its statics started anew.
+				// The killed ride goes on in the same track, its statics started anew but for the
+				// track's start and bounds.
 				Tools.InitializeRecording();
+				Tools.myLoadTrackStartAndBounds(_service.userData.trackID);
 				_service.StartTimerWorker(true);
 				if (continueStatus == AppData.recordingStatusEnum.PAUSED)
 					_service.StopTimerWorker();

@@ -199,9 +199,8 @@ namespace MELNOFEN
 						{
 						string _key = _s.Substring(0, _p).Trim();
 						string _value = _s.Substring(_p + 1, _s.Length - _p - 1).Trim();
-						// A duplicate key throws here. The catch then ends the loop, so the
-						// catalog returned holds only the lines before it.
-						_catalog.Add(_key, _value);
+						// A later line with the same key replaces the earlier one.
+						_catalog[_key] = _value;
 						}
 					}
 				}

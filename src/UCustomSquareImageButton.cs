@@ -112,10 +112,9 @@ namespace MELNOFEN
 			if(pressedImage=="")
 				return;
 			if (isPressed) {
-				// Assigned without ".png", unlike the constructor's initial source.
-				ButtonIcon = pressedImage;
+				ButtonIcon = pressedImage+".png";
 			} else {
-				ButtonIcon = normalImage;
+				ButtonIcon = normalImage+".png";
 			}
 		}
 

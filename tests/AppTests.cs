@@ -20,6 +20,11 @@ namespace MELNOFEN.Tests
 				Assert.Contains("gps updates requested from gps by MelnoFenService", _device.Output.ToString());
 				Assert.Contains("entry userName", _device.Screen);
 				Assert.Contains("entry password", _device.Screen);
+
+				// Each start binds anew, so each stop lets its connection go.
+				_device.Send("home", "open");
+				Assert.Contains("service connection LocationServiceConnection unbound, 0 left", _device.Output.ToString());
+				Assert.Contains("entry userName", _device.Screen);
 			}
 		}
 
@@ -76,6 +81,8 @@ namespace MELNOFEN.Tests
 		[Fact]
 		public void RideIsRecordedPausedResumedAndClosedOffline()
 		{
+			// West and south of Greenwich, so every coordinate is negative.
+			const string west1 = "-34.6037 -58.3816 18 25", west2 = "-34.6048 -58.3830 20 25", west3 = "-34.6060 -58.3842 22 26";
 			using (World _world = new World())
 			{
 				using (Device _device = _world.Start())
@@ -83,12 +90,12 @@ namespace MELNOFEN.Tests
 				// Signed in again from the cfg file while offline: no survey, the track stays.
 				using (Device _device = _world.Start("--net", "off"))
 				{
-					_device.Send("tap record", "gps " + fix1, "wait 1.5", "gps " + fix2, "wait 1.5");
+					_device.Send("tap record", "gps " + west1, "wait 1.5", "gps " + west2, "wait 1.5");
 					Assert.Contains("label: Riding", _device.Screen);
 					Assert.DoesNotContain("Ridden 0.00 km", _device.Screen);
 					_device.Send("tap pause");
 					Assert.Contains("image button: resume", _device.Screen);
-					_device.Send("wait 1.5", "tap resume", "gps " + fix3, "wait 1.5", "tap stop");
+					_device.Send("wait 1.5", "tap resume", "gps " + west3, "wait 1.5", "tap stop");
 					Assert.Contains("label: Ready to ride", _device.Screen);
 					Assert.Contains("dialog Message: Ride kept for later", _device.Screen);
 				}
@@ -98,6 +105,8 @@ namespace MELNOFEN.Tests
 				JObject _extra = JObject.Parse("{" + _track.extrainfo);
 				Assert.InRange((double)_extra["extrainfo"]["totaldistance"], 0.2, 0.5);
 				Assert.Equal(22.0, (double)_extra["extrainfo"]["maxspeed"], 1);
+				Assert.InRange((double)_extra["extrainfo"]["mapcenter"][0], -58.39, -58.38);
+				Assert.InRange((double)_extra["extrainfo"]["mapcenter"][1], -34.61, -34.60);
 				Points[] _points = _world.Query(_db => _db.Table<Points>().ToArray());
 				Assert.All(_points, _p => Assert.Equal(_track.id, _p.trackid));
 				Assert.Single(_points, _p => _p.resumedfrompause == 1);
@@ -121,9 +130,12 @@ namespace MELNOFEN.Tests
 					Assert.Contains("label: Riding", _device.Screen);
 					_device.Send("gps " + fix2, "wait 1.5");
 					Assert.Contains("Ridden 0.00 km", _device.Screen);
+					Assert.Single(_world.Query(_db => _db.Table<Tracks>().ToArray()));
+					Assert.True(_world.Query(_db => _db.Table<Points>().Count()) > _before);
+					_device.Stop();
 				}
-				Assert.Single(_world.Query(_db => _db.Table<Tracks>().ToArray()));
-				Assert.True(_world.Query(_db => _db.Table<Points>().Count()) > _before);
+				// Closed with the start that the killed run gave it.
+				Assert.Equal(System.DateTime.Now.Year, (int)JObject.Parse(_world.ReceivedTracks().Single())["extrainfo"]["start_year"]);
 			}
 		}
 
@@ -168,6 +180,8 @@ namespace MELNOFEN.Tests
 					_device.Send("tap record", "gps " + fix1, "wait 1", "gps " + fix2, "wait 1.5", "back", "yes");
 					Assert.True(_device.Ended());
 				}
+				// A ride of another year: its own start and place go up, and no answers of the next ride.
+				_world.Query(_db => _db.Execute("UPDATE Tracks SET start = ?", "1700000000"));
 				using (Device _device = _world.Start())
 				{
 					Assert.Contains("image button: record", _device.Screen);
@@ -176,6 +190,9 @@ namespace MELNOFEN.Tests
 				}
 				JObject _track = JObject.Parse(_world.ReceivedTracks().Single());
 				Assert.Equal(1, (int)_track["extrainfo"]["incomplete"]);
+				Assert.Equal(2023, (int)_track["extrainfo"]["start_year"]);
+				Assert.InRange((double)_track["extrainfo"]["mapcenter"][1], 44.49, 44.50);
+				Assert.Null(_track["extrainfo"]["answers"]);
 				Assert.Equal(0, _world.Query(_db => _db.Table<Tracks>().Count()));
 			}
 		}

@@ -139,6 +139,8 @@ namespace MELNOFEN.Droid
         {
             MELNOFEN.EVIL.Tools.DebugInfo("MainActivity OnStop");
             base.OnStop();
+            // OnStart binds a new connection each time, so the one it bound is let go here.
+            UnbindService(locationServiceConnection);
 
 		}
 

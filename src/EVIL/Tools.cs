@@ -480,6 +480,27 @@ namespace MELNOFEN.EVIL {
 
         
         /// <summary>
+        /// Start and bounds of a stored track that an earlier session recorded, for myCloseOpenTrack:
+        /// the statics only hold what this session recorded.
+        /// </summary>
+        public static void myLoadTrackStartAndBounds(int _trackID)
+        {
+            FcurrentTrackStart = conn.Find<Tracks>(_trackID)?.start;
+            FMaxLatitude = FMaxLongitude = -10000000;
+            FMinLatitude = FMinLongitude = 10000000;
+            foreach (Points pnt in conn.Query<Points>("SELECT * FROM points WHERE trackid = ?", _trackID))
+            {
+                // Stored with the culture's decimal separator, as in the upload.
+                float latitude = float.Parse(pnt.latitude.Replace(',', '.'), CultureInfo.InvariantCulture);
+                float longitude = float.Parse(pnt.longitude.Replace(',', '.'), CultureInfo.InvariantCulture);
+                FMaxLatitude = Math.Max(FMaxLatitude, latitude);
+                FMaxLongitude = Math.Max(FMaxLongitude, longitude);
+                FMinLatitude = Math.Min(FMinLatitude, latitude);
+                FMinLongitude = Math.Min(FMinLongitude, longitude);
+            }
+        }
+
+        /// <summary>
         /// Must run before each new recording, since distance, speed and bounds are static and
         /// would otherwise carry over.
         /// </summary>
@@ -498,9 +519,9 @@ namespace MELNOFEN.EVIL {
             FlastLatitude = 0;
 
             FMaxSpeed = 0;
-            FMaxLatitude = 0;
-            FMaxLongitude = 0;
-            // Minimums start far above any coordinate so the first recorded fix replaces them.
+            // Bounds start far outside any coordinate so the first recorded fix replaces them.
+            FMaxLatitude = -10000000;
+            FMaxLongitude = -10000000;
             FMinLatitude = 10000000;
             FMinLongitude = 10000000;
 
@@ -547,6 +568,7 @@ namespace MELNOFEN.EVIL {
                         DebugInfo("Traccia OK", true);
 
                         FcurrentTrackEnd = resultsX[0].timestamp;
+                        myLoadTrackStartAndBounds(_trackID);
                         myCloseOpenTrack(_trackID, GetCurrentTimeStamp().ToString(), true);
                     }
 
@@ -570,9 +592,9 @@ namespace MELNOFEN.EVIL {
                 else
                 {
                     FcurrentTrackDurationS = myService.GetCurrentDurationTime(true).TotalSeconds.ToString();
-                    // TotalSeconds.ToString() follows the current culture; with a decimal comma,
-                    // "3725,4" is cut to "3725" before the integer conversion.
-                    int comma= FcurrentTrackDurationS.LastIndexOf(',');
+                    // TotalSeconds.ToString() follows the current culture; its decimal comma or
+                    // dot is cut, "3725,4" or "3725.4" to "3725", before the integer conversion.
+                    int comma= FcurrentTrackDurationS.LastIndexOfAny(new char[] { ',', '.' });
                     if (comma > 0) FcurrentTrackDurationS = FcurrentTrackDurationS.Remove(comma, FcurrentTrackDurationS.Length - comma);
 
 
@@ -909,7 +931,7 @@ namespace MELNOFEN.EVIL {
             }
             catch (Exception ex)
             {
-
+                Console.WriteLine(ex.ToString());
             }
 
         }
@@ -1068,8 +1090,9 @@ namespace MELNOFEN.EVIL {
              
             // Survey answers become an array of [key, value] pairs; the trailing comma is removed
             // before the array is closed.
+            // An incomplete track never had its survey: the answers belong to the ride just stopped.
             string answersTxt = "";
-            if (myService.answers.Count > 0)
+            if (!_markIncomplete && myService.answers.Count > 0)
             {
 
                     //aggiunge anche i dati dell'eventuale abbandono

@@ -198,6 +198,11 @@ namespace Android.Content
 		{
 			return Phone.BindService(_service, _connection);
 		}
+
+		public void UnbindService(IServiceConnection _connection)
+		{
+			Phone.UnbindService(_connection);
+		}
 	}
 }
 

@@ -35,6 +35,7 @@ namespace DeviceStandIn
 		static readonly List<Activity> activities = new List<Activity>();
 		static readonly Dictionary<Type, Service> services = new Dictionary<Type, Service>();
 		static readonly HashSet<Service> startedServices = new HashSet<Service>();
+		static readonly List<IServiceConnection> connections = new List<IServiceConnection>();
 		static readonly List<ILocationListener> gpsListeners = new List<ILocationListener>();
 		static readonly List<Dialog> dialogs = new List<Dialog>();
 		static readonly List<Timer> timers = new List<Timer>();
@@ -251,6 +252,7 @@ namespace DeviceStandIn
 
 		internal static bool BindService(Intent _intent, IServiceConnection _connection)
 		{
+			connections.Add(_connection);
 			Post(() =>
 			{
 				Service _service = Create(_intent);
@@ -259,6 +261,34 @@ namespace DeviceStandIn
 				_connection.OnServiceConnected(new ComponentName(_service.GetType().FullName), _binder);
 			});
 			return true;
+		}
+
+		// As on Android, a connection that is not bound can't be unbound.
+		internal static void UnbindService(IServiceConnection _connection)
+		{
+			if (!connections.Remove(_connection))
+				throw new ArgumentException("Service not registered: " + _connection.GetType().Name);
+			Print("service connection " + _connection.GetType().Name + " unbound, " + connections.Count + " left");
+		}
+
+		// The home key sends the front activity to the background; open brings it back.
+		static void Home(bool _open)
+		{
+			Activity _activity = activities.LastOrDefault();
+			if (_activity == null)
+				return;
+			if (_open)
+			{
+				_activity.OnRestart();
+				_activity.OnStart();
+				_activity.OnResume();
+			}
+			else
+			{
+				_activity.OnPause();
+				_activity.OnStop();
+			}
+			Print("activity " + _activity.GetType().Name + (_open ? " in front" : " in background"));
 		}
 
 		internal static void StopService(Service _service)
@@ -515,6 +545,10 @@ namespace DeviceStandIn
 					break;
 				case "back":
 					Invoke(() => activities.LastOrDefault()?.OnBackPressed());
+					break;
+				case "home":
+				case "open":
+					Invoke(() => Home(_command == "open"));
 					break;
 				case "yes":
 				case "no":
