@@ -287,7 +287,7 @@ namespace MELNOFEN.EVIL {
 
                 }
 
-                ((Android.App.Activity)myMainActivity).RunOnUiThread(() =>
+                myMainActivity.RunOnUiThread(() =>
                {
                     myMainActivity.myApp.ResetStaticControlsLanguage();
                });
@@ -775,7 +775,7 @@ namespace MELNOFEN.EVIL {
         public static void PrillaIlTracking(bool _en)
         {
 
-            ((Android.App.Activity)myMainActivity).RunOnUiThread(() =>
+            myMainActivity.RunOnUiThread(() =>
             {
                 myMainActivity.myApp.PrillaIlTracking(_en);
 
