@@ -98,8 +98,7 @@ namespace MELNOFEN
 			try
 			{
 				StreamReader _sr = new StreamReader(statusFilename, false);
-				string _line = "";
-				_line = _sr.ReadLine();
+				string _line = _sr.ReadLine();
 				_sr.Close();
 				// The saved line is upper-cased before comparing, so only upper-case enum names
 				// can match. A missing or empty file throws and yields false.

@@ -335,10 +335,9 @@ namespace MELNOFEN.EVIL {
 
             if (useAnalytics)
             {
-                Exception ex = _ex;
                 Dictionary<string, string> info = new Dictionary<string, string>();
                 info.Add("msg", _message);
-                Insights.Report(ex, info, Insights.Severity.Error);
+                Insights.Report(_ex, info, Insights.Severity.Error);
             }
 
             Android.Util.Log.Debug("ECC", "> " + _message +" "+_ex.ToString());
@@ -443,9 +442,7 @@ namespace MELNOFEN.EVIL {
 
                 int tmpCount = -1;
 
-                string tmpUserID = "";
-
-                tmpUserID = myMainActivity.locationServiceConnection.Binder.Service.userData.userID;
+                string tmpUserID = myMainActivity.locationServiceConnection.Binder.Service.userData.userID;
                 List<Tracks> result = conn.Query<Tracks>("SELECT * FROM tracks WHERE user = ? AND id = ?", tmpUserID, _tID.ToString());
                 if (result.Count > 0)
                 {
